@@ -1,0 +1,104 @@
+#region Using Directives
+
+using System;
+using System.Windows;
+using System.Windows.Markup;
+using System.Windows.Threading;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media.Animation;
+
+#endregion
+
+namespace Twitterful
+{
+	public partial class MainWindow : Window
+	{
+		public MainWindow()
+		{
+			this.InitializeComponent();
+
+			login.username.Focus();
+			login.SignIn += OnSignIn;
+			timeline.ShowUser += OnShowUser;
+			userDetails.Back += OnBackToTimeline;
+
+			timeline.Visibility = Visibility.Hidden;
+			userDetails.Visibility = Visibility.Hidden;
+		}
+		void SwitchScreens(FrameworkElement current, FrameworkElement next, bool toLeft)
+		{
+			Thickness normal = new Thickness(0, 0, 0, 0);
+			Thickness left = new Thickness(-Width, 0, Width, 0);
+			Thickness right = new Thickness(Width, 0, -Width, 0);
+
+			TimeSpan begin = TimeSpan.FromSeconds(0);
+			TimeSpan end = TimeSpan.FromSeconds(0.5);
+			KeyTime bkt = KeyTime.FromTimeSpan(begin);
+			KeyTime ekt = KeyTime.FromTimeSpan(end);
+
+			next.Margin = toLeft ? left : right;
+			next.Visibility = Visibility.Visible;
+
+			Storyboard storyboard = new Storyboard();
+
+			ThicknessAnimationUsingKeyFrames xaml = new ThicknessAnimationUsingKeyFrames();
+			xaml.BeginTime = begin;
+			Storyboard.SetTargetName(xaml, current.Name);
+			Storyboard.SetTargetProperty(xaml, new PropertyPath("(FrameworkElement.Margin)"));
+			xaml.KeyFrames.Add(new SplineThicknessKeyFrame(normal, bkt));
+			xaml.KeyFrames.Add(new SplineThicknessKeyFrame(toLeft ? right : left, ekt));
+			storyboard.Children.Add(xaml);
+
+			ThicknessAnimationUsingKeyFrames xaml2 = new ThicknessAnimationUsingKeyFrames();
+			xaml2.BeginTime = begin;
+			Storyboard.SetTargetName(xaml2, next.Name);
+			Storyboard.SetTargetProperty(xaml2, new PropertyPath("(FrameworkElement.Margin)"));
+			xaml2.KeyFrames.Add(new SplineThicknessKeyFrame(toLeft ? left : right, bkt));
+			xaml2.KeyFrames.Add(new SplineThicknessKeyFrame(normal, ekt));
+			storyboard.Children.Add(xaml2);
+
+			storyboard.Completed += delegate
+			{
+				current.Visibility = Visibility.Hidden;
+			};
+
+			this.BeginStoryboard(storyboard);
+		}
+		void OnBackToTimeline(object sender, RoutedEventArgs e)
+		{
+			SwitchScreens(userDetails, timeline, true);
+		}
+		void OnShowUser(object sender, UserEventArgs e)
+		{
+			userDetails.Username = e.UserName;
+			SwitchScreens(timeline, userDetails, false);
+		}
+
+		protected override void OnKeyDown(KeyEventArgs e)
+		{
+			if (e.Key == Key.F5)
+				timeline.Refresh();
+
+			base.OnKeyDown(e);
+		}
+
+		void OnLogOut(object sender, RoutedEventArgs e)
+		{
+			SwitchScreens(timeline, login, true);
+
+			login.Username = "";
+			login.Password = "";
+			login.username.Focus();
+		}
+		void OnSignIn(object sender, RoutedEventArgs e)
+		{
+			SwitchScreens(login, timeline, false);
+
+			userDetails.AuthUsername = login.Username;
+			userDetails.AuthPassword = login.Password;
+
+			timeline.Refresh(login.Username, login.Password);
+		}
+	}
+}
