@@ -98,7 +98,7 @@ namespace Twitterful
 		private void OnHyperlinkClick(object sender, RoutedEventArgs e)
 		{
 			Hyperlink link = (Hyperlink)e.OriginalSource;
-			System.Diagnostics.Process.Start(link.NavigateUri.ToString());
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(link.NavigateUri.ToString()) { UseShellExecute = true });
 		}
 	}
 }

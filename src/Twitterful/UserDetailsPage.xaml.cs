@@ -58,6 +58,7 @@ namespace Twitterful
 
 			page.ImageUri = null;
 			page.Bio = null;
+			page.Location = null;
 			page.RealName = null;
 
 			Twitter.RequestUserDetail(page.AuthUsername, page.AuthPassword, page.Username, doc =>
@@ -68,6 +69,7 @@ namespace Twitterful
 					XmlElement user = doc["user"];
 					page.ImageUri = user["profile_image_url"].InnerText;
 					page.Bio = user["description"].InnerText;
+					page.Location = user["location"].InnerText;
 					page.RealName = user["name"].InnerText;
 				});
 		}
