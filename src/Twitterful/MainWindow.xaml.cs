@@ -86,6 +86,7 @@ namespace Twitterful
 		void OnLogOut(object sender, RoutedEventArgs e)
 		{
 			SwitchScreens(timeline, login, true);
+			timeline.Refresh(null, null);
 
 			login.Username = "";
 			login.Password = "";

@@ -57,7 +57,8 @@ namespace Twitterful
 			{
 				run.Text = text.Substring(0, m.Index);
 				Hyperlink h = (Hyperlink)run.NextInline;
-				h.NavigateUri = new Uri(m.Value);
+				Uri.TryCreate(m.Value, UriKind.Absolute, out Uri uri);
+				h.NavigateUri = uri;
 				h.ToolTip = m.Value;
 				ExplodeUri(h);
 				((Run)h.Inlines.FirstInline).Text = "(link)";
@@ -69,7 +70,8 @@ namespace Twitterful
 				{
 					lastRun.Text = text.Substring(next_index, m.Index - next_index);
 					h = (Hyperlink)lastRun.NextInline;
-					h.NavigateUri = new Uri(m.Value);
+					Uri.TryCreate(m.Value, UriKind.Absolute, out uri);
+					h.NavigateUri = uri;
 					h.ToolTip = m.Value;
 					ExplodeUri(h);
 					((Run)h.Inlines.FirstInline).Text = "(link)";
@@ -82,13 +84,15 @@ namespace Twitterful
 
 		void ExplodeUri(Hyperlink link)
 		{
+			if (link.NavigateUri == null)
+				return;
 			Twitter.ExplodeUri(link.NavigateUri.ToString(),
 				delegate(string uri) {
 					Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Callback(
 						delegate { 
-							if (uri != null)
+							if (uri != null && Uri.TryCreate(uri, UriKind.Absolute, out Uri target))
 							{
-								link.NavigateUri = new Uri(uri);
+								link.NavigateUri = target;
 								link.ToolTip = uri;
 							}
 						}));
@@ -98,6 +102,8 @@ namespace Twitterful
 		private void OnHyperlinkClick(object sender, RoutedEventArgs e)
 		{
 			Hyperlink link = (Hyperlink)e.OriginalSource;
+			if (link.NavigateUri == null)
+				return;
 			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(link.NavigateUri.ToString()) { UseShellExecute = true });
 		}
 	}

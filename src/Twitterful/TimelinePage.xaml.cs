@@ -1,6 +1,7 @@
 #region Using Directives
 
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 using System.Windows;
@@ -106,7 +107,7 @@ namespace Twitterful
 				if (!GetID(button.Tag, out int id))
 					return;
 
-				Twitter.DeleteStatus(_Username, _Password, id, doc => RemoveStatusFromList(id));
+				Twitter.DeleteStatus(_Username, _Password, id, doc => { if (doc != null) RemoveStatusFromList(id); });
 			}
 		}
 		FrameworkElement FindItemRoot(FrameworkElement child)
@@ -311,6 +312,8 @@ namespace Twitterful
 		{
 			_Username = username;
 			_Password = password;
+			_Latest = DateTime.MinValue;
+			BindingOperations.ClearBinding(statusList, ItemsControl.ItemsSourceProperty);
 			Refresh();
 		}
 		public void Refresh()
@@ -407,7 +410,7 @@ namespace Twitterful
 			{
 				AppendNode(node, "deletable", string.Compare(node["user"]["screen_name"].InnerText, _Username) == 0 ? "Visible" : "Collapsed");
 
-				DateTime time = DateTime.ParseExact(node["created_at"].InnerText, "ddd MMM dd HH:mm:ss zzzz yyyy", null);
+				DateTime time = DateTime.ParseExact(node["created_at"].InnerText, "ddd MMM dd HH:mm:ss zzzz yyyy", CultureInfo.InvariantCulture);
 
 				if (time > _Latest)
 					_Latest = time;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Globalization;
 using System.Xml;
 using System.Collections.Specialized;
 
@@ -13,15 +14,15 @@ namespace Twitterful
 
 	internal class Twitter
 	{
-		const string TwitterBaseUrl = "http://twitter.com/";
-		const string TwitterStatusUrl = "http://twitter.com/statuses/";
-		const string TimelineBaseUrl = "http://twitter.com/statuses/friends_timeline.xml";
-		const string TwitterUserUrl = "http://twitter.com/users/show/";
-		const string UpdateBaseUrl = "http://twitter.com/statuses/update.xml";
-		const string TwitterStarUrl = "http://twitter.com/favourings";
-		const string AddStarUrl = "http://twitter.com/favourings/create/";
-		const string RemoveStarUrl = "http://twitter.com/favourings/destroy/";
-		const string DeleteStatusUrl = "http://twitter.com/statuses/destroy/";
+		const string TwitterBaseUrl = "https://twitter.com/";
+		const string TwitterStatusUrl = "https://twitter.com/statuses/";
+		const string TimelineBaseUrl = "https://twitter.com/statuses/friends_timeline.xml";
+		const string TwitterUserUrl = "https://twitter.com/users/show/";
+		const string UpdateBaseUrl = "https://twitter.com/statuses/update.xml";
+		const string TwitterStarUrl = "https://twitter.com/favourings";
+		const string AddStarUrl = "https://twitter.com/favourings/create/";
+		const string RemoveStarUrl = "https://twitter.com/favourings/destroy/";
+		const string DeleteStatusUrl = "https://twitter.com/statuses/destroy/";
 
 		public static void RequestXml(string username, string password,
 									  string uri, NameValueCollection postValues, XmlResponse callback)
@@ -45,7 +46,7 @@ namespace Twitterful
 		{
 			if (sinceWhen > DateTime.MinValue)
 			{
-				string time = sinceWhen.ToUniversalTime().ToString("ddd, dd MMM yyyy HH:mm:ss");
+				string time = sinceWhen.ToUniversalTime().ToString("ddd, dd MMM yyyy HH:mm:ss", CultureInfo.InvariantCulture);
 				return String.Format("{0}?since={1}+GMT", TimelineBaseUrl, Uri.EscapeUriString(time));
 			}
 			return TimelineBaseUrl;
@@ -141,6 +142,10 @@ namespace Twitterful
 			{
 				callback(null);
 				return;
+			}
+			finally
+			{
+				stream.Close();
 			}
 			callback(doc);
 		}

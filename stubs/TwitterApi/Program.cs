@@ -1,17 +1,27 @@
 // Stand-in for the twitter.com XML API and for link shorteners, so that Twitterful can run and be
 // tested where the real servers can't be reached. It is not Twitter's code: it answers the requests
 // that Twitter.cs makes, on users and statuses held in memory and loaded at start from seed.xml.
-// The app reaches it as its HTTP proxy (HTTP_PROXY=http://127.0.0.1:8080), so Twitter.cs keeps its
-// addresses: requests for twitter.com go to the API, requests for any other host to the short links.
+// The app reaches it as its proxy (HTTP_PROXY and HTTPS_PROXY=http://127.0.0.1:8080), so Twitter.cs keeps
+// its addresses: requests for https://twitter.com go to the API, which answers only over TLS with its own
+// certificate, and requests for any other host to the short links.
 
 using System;
+using System.Buffers;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Pipelines;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Connections;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 
 namespace TwitterApi
@@ -61,7 +71,18 @@ namespace TwitterApi
 				}
 			}
 
-			WebApplication app = WebApplication.CreateBuilder(args).Build();
+			X509Certificate2 certificate = Certificate();
+			WebApplication app = null;
+			WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
+			builder.WebHost.ConfigureKestrel(kestrel =>
+			{
+				kestrel.ConfigureHttpsDefaults(https => https.ServerCertificate = certificate);
+				kestrel.ConfigureEndpointDefaults(listen => listen.Use(next => connection => Tunnel(app, connection, next)));
+			});
+			app = builder.Build();
+			foreach (string url in (app.Configuration["urls"] ?? "http://localhost:5000").Split(';'))
+				app.Urls.Add(url);
+			app.Urls.Add("https://127.0.0.1:0");
 
 			app.Use(async (context, next) =>
 			{
@@ -73,6 +94,11 @@ namespace TwitterApi
 						context.Response.StatusCode = StatusCodes.Status404NotFound;
 					else
 						context.Response.Redirect((string)known.Attribute("long"), true);
+					return;
+				}
+				if (!context.Request.IsHttps)
+				{
+					context.Response.StatusCode = StatusCodes.Status403Forbidden;
 					return;
 				}
 				string caller = Caller(users, context.Request.Headers.Authorization);
@@ -147,6 +173,55 @@ namespace TwitterApi
 			});
 
 			return app;
+		}
+
+		// A self-signed certificate for twitter.com, made at the first start and kept beside the program,
+		// with twitter.com.crt written next to it: the certificate that a client of the stand-in trusts.
+		static X509Certificate2 Certificate()
+		{
+			string pfx = Path.Combine(AppContext.BaseDirectory, "twitter.com.pfx");
+			if (!File.Exists(pfx))
+			{
+				using RSA key = RSA.Create(2048);
+				CertificateRequest request = new CertificateRequest("CN=twitter.com", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+				SubjectAlternativeNameBuilder names = new SubjectAlternativeNameBuilder();
+				names.AddDnsName("twitter.com");
+				request.CertificateExtensions.Add(names.Build());
+				File.WriteAllBytes(pfx, request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10)).Export(X509ContentType.Pfx));
+			}
+			X509Certificate2 certificate = X509CertificateLoader.LoadPkcs12FromFile(pfx, null);
+			File.WriteAllText(Path.ChangeExtension(pfx, ".crt"), certificate.ExportCertificatePem());
+			return certificate;
+		}
+
+		// An https request through the proxy starts with CONNECT: its tunnel leads to the stand-in's own TLS
+		// endpoint, whatever host it names. Any other connection goes on to the server.
+		static async Task Tunnel(WebApplication app, ConnectionContext connection, ConnectionDelegate next)
+		{
+			PipeReader input = connection.Transport.Input;
+			while (true)
+			{
+				ReadResult read = await input.ReadAsync();
+				string head = Encoding.ASCII.GetString(read.Buffer.ToArray());
+				if (read.IsCompleted || !(head.StartsWith("CONNECT ", StringComparison.Ordinal) || "CONNECT ".StartsWith(head, StringComparison.Ordinal)))
+				{
+					input.AdvanceTo(read.Buffer.Start);
+					await next(connection);
+					return;
+				}
+				int end = head.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+				if (end >= 0)
+				{
+					input.AdvanceTo(read.Buffer.GetPosition(end + 4));
+					break;
+				}
+				input.AdvanceTo(read.Buffer.Start, read.Buffer.End);
+			}
+			using TcpClient server = new TcpClient();
+			await server.ConnectAsync(IPAddress.Loopback, new Uri(app.Urls.First(u => u.StartsWith("https:", StringComparison.Ordinal))).Port);
+			using NetworkStream tls = server.GetStream();
+			await connection.Transport.Output.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n"));
+			await Task.WhenAny(input.AsStream().CopyToAsync(tls), tls.CopyToAsync(connection.Transport.Output.AsStream()));
 		}
 
 		static string Caller(Dictionary<string, XElement> users, string authorization)

@@ -1,7 +1,9 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Xml;
 using Microsoft.AspNetCore.Builder;
@@ -10,7 +12,8 @@ using Xunit;
 namespace Twitterful.Tests
 {
 	/// <summary>
-	/// Starts the twitter.com stand-in on a free loopback port and makes it the proxy of every request.
+	/// Starts the twitter.com stand-in on a free loopback port, makes it the proxy of every request and
+	/// trusts its certificate, as a user of the stand-in does.
 	/// </summary>
 	public class StandIn : IDisposable
 	{
@@ -19,7 +22,9 @@ namespace Twitterful.Tests
 		public StandIn()
 		{
 			_App.StartAsync().GetAwaiter().GetResult();
-			WebRequest.DefaultWebProxy = new WebProxy(_App.Urls.First());
+			WebRequest.DefaultWebProxy = new WebProxy(_App.Urls.First(u => u.StartsWith("http:")));
+			X509Certificate2 trusted = X509CertificateLoader.LoadCertificateFromFile(Path.Combine(AppContext.BaseDirectory, "twitter.com.crt"));
+			ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => trusted.Equals(certificate);
 		}
 
 		public void Dispose()
@@ -61,6 +66,7 @@ namespace Twitterful.Tests
 			DateTime[] times = Times(all);
 			Assert.Equal(times.OrderByDescending(t => t), times);
 
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 			XmlDocument newer = await Timeline("alice", "wonderland", times[2]);
 			Assert.Equal(Values(all, "/statuses/status/id").Take(2), Values(newer, "/statuses/status/id"));
 		}
