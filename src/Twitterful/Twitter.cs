@@ -114,8 +114,10 @@ namespace Twitterful
 					location = response.Headers["Location"];
 					response.Close();
 				}
-				catch (WebException)
+				catch (WebException e)
 				{
+					if (e.Response != null)
+						e.Response.Close();
 					location = null;
 				}
 				callback(location);
