@@ -42,21 +42,21 @@ namespace Twitterful
 
 			Storyboard storyboard = new Storyboard();
 
-			ThicknessAnimationUsingKeyFrames xaml = new ThicknessAnimationUsingKeyFrames();
-			xaml.BeginTime = begin;
-			Storyboard.SetTargetName(xaml, current.Name);
-			Storyboard.SetTargetProperty(xaml, new PropertyPath("(FrameworkElement.Margin)"));
-			xaml.KeyFrames.Add(new SplineThicknessKeyFrame(normal, bkt));
-			xaml.KeyFrames.Add(new SplineThicknessKeyFrame(toLeft ? right : left, ekt));
-			storyboard.Children.Add(xaml);
+			ThicknessAnimationUsingKeyFrames currentAnimation = new ThicknessAnimationUsingKeyFrames();
+			currentAnimation.BeginTime = begin;
+			Storyboard.SetTargetName(currentAnimation, current.Name);
+			Storyboard.SetTargetProperty(currentAnimation, new PropertyPath("(FrameworkElement.Margin)"));
+			currentAnimation.KeyFrames.Add(new SplineThicknessKeyFrame(normal, bkt));
+			currentAnimation.KeyFrames.Add(new SplineThicknessKeyFrame(toLeft ? right : left, ekt));
+			storyboard.Children.Add(currentAnimation);
 
-			ThicknessAnimationUsingKeyFrames xaml2 = new ThicknessAnimationUsingKeyFrames();
-			xaml2.BeginTime = begin;
-			Storyboard.SetTargetName(xaml2, next.Name);
-			Storyboard.SetTargetProperty(xaml2, new PropertyPath("(FrameworkElement.Margin)"));
-			xaml2.KeyFrames.Add(new SplineThicknessKeyFrame(toLeft ? left : right, bkt));
-			xaml2.KeyFrames.Add(new SplineThicknessKeyFrame(normal, ekt));
-			storyboard.Children.Add(xaml2);
+			ThicknessAnimationUsingKeyFrames nextAnimation = new ThicknessAnimationUsingKeyFrames();
+			nextAnimation.BeginTime = begin;
+			Storyboard.SetTargetName(nextAnimation, next.Name);
+			Storyboard.SetTargetProperty(nextAnimation, new PropertyPath("(FrameworkElement.Margin)"));
+			nextAnimation.KeyFrames.Add(new SplineThicknessKeyFrame(toLeft ? left : right, bkt));
+			nextAnimation.KeyFrames.Add(new SplineThicknessKeyFrame(normal, ekt));
+			storyboard.Children.Add(nextAnimation);
 
 			storyboard.Completed += delegate
 			{
