@@ -34,10 +34,10 @@ namespace Twitterful
 
 		public void Stop()
 		{
-			Storyboard science = (Storyboard)FindResource("spin");
+			Storyboard rotate = (Storyboard)FindResource("spin");
 			if (_Animating)
 			{
-				science.Pause(this);
+				rotate.Pause(this);
 				_Animating = false;
 			}
 			Storyboard sb = (Storyboard)FindResource("fadeout");
