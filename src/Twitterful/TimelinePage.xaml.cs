@@ -136,7 +136,7 @@ namespace Twitterful
 		}
 		void RemoveStatusFromList(int id)
 		{
-			XmlNode parent = null;
+			XmlNode found = null;
 			XmlDocument doc = GetDocument();
 			if (doc == null) return;
 
@@ -144,13 +144,13 @@ namespace Twitterful
 			{
 				if (node["id"].InnerText == id.ToString())
 				{
-					parent = node;
+					found = node;
 					break;
 				}
 			}
 
-			if (parent != null)
-				doc["statuses"].RemoveChild(parent);
+			if (found != null)
+				doc["statuses"].RemoveChild(found);
 		}
 		bool GetID(object tag, out int id)
 		{
