@@ -362,18 +362,18 @@ namespace Twitterful
 					}
 					else
 					{
-						XmlElement root1 = doc["statuses"];
-						XmlElement root2 = orig["statuses"];
+						XmlElement newRoot = doc["statuses"];
+						XmlElement shownRoot = orig["statuses"];
 
-						XmlNode before = root2.ChildNodes.Count == 0 ? null : root2.ChildNodes[0];
+						XmlNode before = shownRoot.ChildNodes.Count == 0 ? null : shownRoot.ChildNodes[0];
 
-						foreach (XmlNode node in root1)
-							root2.InsertBefore(orig.ImportNode(node, true), before);
+						foreach (XmlNode node in newRoot)
+							shownRoot.InsertBefore(orig.ImportNode(node, true), before);
 
-						for (int i = 0; i < root1.ChildNodes.Count; i++)
-							root2.RemoveChild(root2.ChildNodes[root2.ChildNodes.Count - 1]);
+						for (int i = 0; i < newRoot.ChildNodes.Count; i++)
+							shownRoot.RemoveChild(shownRoot.ChildNodes[shownRoot.ChildNodes.Count - 1]);
 
-						DelayShine(root1.ChildNodes.Count);
+						DelayShine(newRoot.ChildNodes.Count);
 					}
 				});
 		}
