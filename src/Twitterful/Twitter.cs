@@ -110,7 +110,7 @@ namespace Twitterful
 				string location = null;
 				try
 				{
-					var response = (HttpWebResponse)req.EndGetResponse(result);
+					var response = req.EndGetResponse(result);
 					location = response.Headers["Location"];
 					response.Close();
 				}
